@@ -1,0 +1,26 @@
+using IncidentReporter.DAL.Entities.Modules.DynamicForms;
+using Microsoft.EntityFrameworkCore;
+using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
+using IncidentReporter.DAL.Repositories.Interfaces;
+using MySqlConnector;
+using Dapper;
+using System.Threading.Tasks;
+
+namespace TELMEVO.ModuleTriggerEngine.Services.Interfaces
+{
+    /// <summary>
+    /// Changes the status of a single record in a module.
+    /// </summary>
+    public interface ITargetStatusUpdater
+    {
+        /// <summary>
+        /// The result DTO reports the outcome, so the return value needs checking rather than
+        /// relying only on exceptions.
+        /// </summary>
+        Task<UpdateModuleStatusResultDto> UpdateStatusAsync(
+            int orgId,
+            int moduleId,
+            int recordId,
+            UpdateModuleStatusRequestDto request);
+    }
+}
