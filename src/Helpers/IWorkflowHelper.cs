@@ -1,8 +1,3 @@
-using IncidentReporter.DAL.Entities.Configuration.Workflow;
-using IncidentReporter.DAL.Models.DTOs.ModuleWorkflow;
-using IncidentReporter.DAL.Repositories.Interfaces;
-using IncidentReporter.DAL.Repositories.Interfaces.Configuration;
-using IncidentReporter.DAL.Repositories.Interfaces.Workflow;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;

@@ -2,7 +2,6 @@ using TELMEVO.ModuleTriggerEngine.Contracts;
 using TELMEVO.ModuleTriggerEngine.Entities.Models;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using IncidentReporter.DAL.Data.DAL;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 
 namespace TELMEVO.ModuleTriggerEngine.Helpers

@@ -32,7 +32,7 @@ namespace TELMEVO.ModuleTriggerEngine.Helpers
             int? categoryId,
             JToken sectionsJson,
             int currentUserId,
-            bool isUpdate)
+            bool isUpdate = false)
         {
             try
             {

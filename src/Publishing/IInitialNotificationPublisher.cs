@@ -1,5 +1,4 @@
 using NsqSharp;
-using TELMEVO.ModuleTriggerEngine.Config.Interfaces;
 using TELMEVO.ModuleTriggerEngine.Publishing.Interfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

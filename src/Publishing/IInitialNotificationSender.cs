@@ -1,5 +1,4 @@
 using IncidentReporter.DAL;
-using IncidentReporter.DAL.Models.DTOs.NotificationEngine;
 using Microsoft.EntityFrameworkCore;
 using TELMEVO.ModuleTriggerEngine.Helpers;
 using System;

@@ -350,7 +350,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                                     CreatedByUserId = createdByUserId,
                                     Parameters = notificationParameters,
                                     ActorContext = TargetActorContextHelper.FromChecks(checksJson),
-                                    Notifications = initialState.Notifications ?? new List<string>()
+                                    Notifications = initialState.Notifications ?? new List<IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow.WorkflowTransitionNotificationDto>()
                                 }).ConfigureAwait(false);
                             }
                         }

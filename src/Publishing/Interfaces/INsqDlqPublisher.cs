@@ -1,6 +1,4 @@
 using NsqSharp;
-using IncidentReporter.DAL.Models.DTOs.NotificationEngine.ActionTrackers;
-using TELMEVO.ModuleTriggerEngine.Config.Interfaces;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using TELMEVO.ModuleTriggerEngine.Contracts;

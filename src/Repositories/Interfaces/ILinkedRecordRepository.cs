@@ -1,5 +1,4 @@
 using IncidentReporter.DAL;
-using IncidentReporter.DAL.Entities.Modules.DynamicForms;
 using Dapper;
 using Microsoft.EntityFrameworkCore;
 using MySqlConnector;

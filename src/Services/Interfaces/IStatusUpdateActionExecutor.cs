@@ -4,7 +4,6 @@ using MySqlConnector;
 using System.Net.Http.Json;
 using TELMEVO.ModuleTriggerEngine.Entities.Models;
 using TELMEVO.ModuleTriggerEngine.Contracts;
-using TELMEVO.ModuleTriggerEngine.Helpers.TriggerRouter;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 

@@ -1,8 +1,6 @@
-using IncidentReporter.DAL.Models.DTOs.DynamicFormTable;
 using Dapper;
 using MySqlConnector;
 using Microsoft.EntityFrameworkCore;
-using IncidentReporter.DAL.Entities.Modules.OtherModules;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 

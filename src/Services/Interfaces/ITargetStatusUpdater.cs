@@ -1,7 +1,5 @@
-using IncidentReporter.DAL.Entities.Modules.DynamicForms;
 using Microsoft.EntityFrameworkCore;
 using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
-using IncidentReporter.DAL.Repositories.Interfaces;
 using MySqlConnector;
 using Dapper;
 using System.Threading.Tasks;

@@ -1,0 +1,15 @@
+namespace IncidentReporter.DAL.Models;
+
+public class ActionTrackerChecksDbo
+{
+    public int ActionTrackerId { get; set; }
+    public int OrganisationId { get; set; }
+    public string? Checks { get; set; }
+    public string? ActionChecks { get; set; }
+    public string? ListPageChecks { get; set; }
+    public RecordStatus Status { get; set; }
+    public DateTime CreatedOn { get; set; }
+    public DateTime ModifiedOn { get; set; }
+    public int CreatedBy { get; set; }
+    public int ModifiedBy { get; set; }
+}

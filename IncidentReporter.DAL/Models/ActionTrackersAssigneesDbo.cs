@@ -1,0 +1,13 @@
+namespace IncidentReporter.DAL.Models;
+
+public class ActionTrackersAssigneesDbo
+{
+    public int ActionTrackerId { get; set; }
+    public int OrganisationId { get; set; }
+    public int AssignedTo { get; set; }
+    public RecordStatus Status { get; set; }
+    public DateTime CreatedOn { get; set; }
+    public DateTime ModifiedOn { get; set; }
+    public int CreatedBy { get; set; }
+    public int ModifiedBy { get; set; }
+}

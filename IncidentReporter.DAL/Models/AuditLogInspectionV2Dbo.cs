@@ -1,0 +1,8 @@
+using Newtonsoft.Json.Linq;
+
+namespace IncidentReporter.DAL.Models;
+
+public class AuditLogInspectionV2Dbo
+{
+    public JToken? Checks { get; set; }
+}

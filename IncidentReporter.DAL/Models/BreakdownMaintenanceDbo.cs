@@ -1,0 +1,17 @@
+namespace IncidentReporter.DAL.Models;
+
+public class BreakdownMaintenanceDbo
+{
+    public int OrganisationId { get; set; }
+    public int SiteId { get; set; }
+    public int CategoryId { get; set; }
+    public string? Uid { get; set; }
+    public DateTime? DueDate { get; set; }
+    public string? BreakdownMaintenanceState { get; set; }
+    public int? BreakdownMaintenanceStateTypeId { get; set; }
+    public RecordStatus Status { get; set; }
+    public DateTime CreatedOn { get; set; }
+    public DateTime ModifiedOn { get; set; }
+    public int CreatedBy { get; set; }
+    public int ModifiedBy { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models.DTOs.ActionTrackers.Enums;
+
+public enum ActionTrackerPriority
+{
+
+}

@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
+
+public class StatefulEntityDto
+{
+    public int ModuleId { get; set; }
+}

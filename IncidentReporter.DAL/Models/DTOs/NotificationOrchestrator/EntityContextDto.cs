@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
+
+public class EntityContextDto
+{
+    public Dictionary<string, string>? Parameters { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace IncidentReporter.DAL.Models;
+
+public class FirDetailsDto
+{
+    public string? ChecksString { get; set; }
+    public DateTime? FirTimestamp { get; set; }
+}

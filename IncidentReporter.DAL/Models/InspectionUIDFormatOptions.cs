@@ -1,0 +1,8 @@
+namespace IncidentReporter.DAL.Models;
+
+public class InspectionUIDFormatOptions
+{
+    public List<string>? Attributes { get; set; }
+    public string? Separator { get; set; }
+    public List<string>? OptionalAttributes { get; set; }
+}

@@ -1,0 +1,17 @@
+namespace IncidentReporter.DAL.Models;
+
+public class InspectionV2Dbo
+{
+    public int OrganisationId { get; set; }
+    public int SiteId { get; set; }
+    public int CategoryId { get; set; }
+    public string? Uid { get; set; }
+    public string? InspectionState { get; set; }
+    public int? InspectionStateTypeId { get; set; }
+    public DateTime? DueDate { get; set; }
+    public RecordStatus Status { get; set; }
+    public DateTime CreatedOn { get; set; }
+    public DateTime ModifiedOn { get; set; }
+    public int CreatedBy { get; set; }
+    public int ModifiedBy { get; set; }
+}

@@ -1,0 +1,16 @@
+namespace IncidentReporter.DAL.Models;
+
+public class LastMinuteRiskAssessmentDbo
+{
+    public int OrganisationId { get; set; }
+    public int SiteId { get; set; }
+    public int CategoryId { get; set; }
+    public string? Uid { get; set; }
+    public string? LastMinuteRiskAssessmentState { get; set; }
+    public int? LastMinuteRiskAssessmentStateTypeId { get; set; }
+    public RecordStatus Status { get; set; }
+    public DateTime CreatedOn { get; set; }
+    public DateTime ModifiedOn { get; set; }
+    public int CreatedBy { get; set; }
+    public int ModifiedBy { get; set; }
+}

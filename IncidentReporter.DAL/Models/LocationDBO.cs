@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models;
+
+public class LocationDBO
+{
+    public string? SiteShortCode { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models;
+
+public class OrganisationPreferencesDBO
+{
+    public string? PageFlags { get; set; }
+}

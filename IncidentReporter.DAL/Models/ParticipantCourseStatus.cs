@@ -1,0 +1,7 @@
+namespace IncidentReporter.DAL.Models;
+
+public enum ParticipantCourseStatus
+{
+    Planned,
+    Completed,
+}

@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models;
+
+public class PwaDefaultCourseBatchDBO
+{
+    public int TrainingBatchId { get; set; }
+}

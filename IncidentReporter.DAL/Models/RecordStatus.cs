@@ -1,0 +1,9 @@
+namespace IncidentReporter.DAL.Models;
+
+public enum RecordStatus
+{
+    Incomplete,
+    Active,
+    Activated,
+    ACTIVE,
+}

@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models;
+
+public class SafetyAlertUserDbo
+{
+    public string UserName { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace IncidentReporter.DAL.Models;
+
+public class ShortCodeDTO
+{
+    public string? OrganisationShortCode { get; set; }
+    public string? SiteShortCode { get; set; }
+}

@@ -1,0 +1,15 @@
+namespace IncidentReporter.DAL.Models;
+
+public class TransitionHistoryEntryDbo
+{
+    public string? Trigger { get; set; }
+    public int? WorkflowStateId { get; set; }
+    public string? StateName { get; set; }
+    public int? StateTypeId { get; set; }
+    public int? UserId { get; set; }
+    public string? UserName { get; set; }
+    public string? CreatedByPicture { get; set; }
+    public int? UserAcmRoleId { get; set; }
+    public string? Comments { get; set; }
+    public DateTime? TransitionedAt { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models;
+
+public class UserAcmRoleDBO
+{
+    public int? AcmRoleId { get; set; }
+}

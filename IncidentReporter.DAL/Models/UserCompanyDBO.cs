@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models;
+
+public class UserCompanyDBO
+{
+    public int CompanyId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models;
+
+public enum VerificationStatus
+{
+    PendingVerification,
+}

@@ -1,0 +1,6 @@
+namespace IncidentReporter.DAL.Models;
+
+public class VisitorManagementDbo
+{
+    public int? VisitorUserId { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace IncidentReporter.DAL.Models;
+
+public class WorkPermitUIDFormatOptions
+{
+    public List<string>? Attributes { get; set; }
+    public string? Separator { get; set; }
+}

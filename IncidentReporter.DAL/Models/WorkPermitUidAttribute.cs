@@ -1,0 +1,11 @@
+namespace IncidentReporter.DAL.Models;
+
+public enum WorkPermitUidAttribute
+{
+    OrganisationShortCode,
+    SiteShortCode,
+    WP_TYPE_SHORT_CODE,
+    Year,
+    WP_SSC,
+    ThreeDigitSerialNumber,
+}

@@ -1,0 +1,15 @@
+using IncidentReporter.DAL.Models;
+using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
+using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json.Linq;
+namespace IncidentReporter.DAL.Repositories;
+
+public class OsmoguardRepo
+{
+    public OsmoguardRepo(string connectionString)
+    {
+    }
+    public int GetAcmModuleIdByModuleName(string moduleName) => throw new NotImplementedException();
+    public string? GetCustomNameForModuleByModuleName(int orgId, string moduleName) => throw new NotImplementedException();
+}

@@ -1,0 +1,1 @@
+return 0; // placeholder: the host is written in Program.cs by the start work
