@@ -1,12 +1,31 @@
-using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
-using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
-using MySql.Data.MySqlClient;
-using Newtonsoft.Json.Linq;
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json;
 namespace IncidentReporter.DAL.Helpers;
 
 public static class HttpRequestHelper
 {
-    public static Task<T?> DeserializeHttpResponseAsync<T>(HttpResponseMessage response) => throw new NotImplementedException();
-    public static Task<HttpResponseMessage> SendRequestAsync(string url, HttpMethod method, Dictionary<string, string>? headers, object? body, bool isJson, string? token) => throw new NotImplementedException();
+    private static readonly HttpClient Client = new();
+
+    // Reads the body as JSON (property names match case-insensitively); null for an empty body.
+    public static async Task<T?> DeserializeHttpResponseAsync<T>(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        return string.IsNullOrWhiteSpace(body) ? default : JsonConvert.DeserializeObject<T>(body);
+    }
+
+    // Body sent as JSON when isJson, else as plain text; token sent as a bearer token.
+    public static Task<HttpResponseMessage> SendRequestAsync(string url, HttpMethod method, Dictionary<string, string>? headers, object? body, bool isJson, string? token)
+    {
+        var request = new HttpRequestMessage(method, url);
+        foreach (var header in headers ?? new Dictionary<string, string>())
+            request.Headers.TryAddWithoutValidation(header.Key, header.Value);
+        if (!string.IsNullOrEmpty(token))
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (body != null)
+            request.Content = isJson
+                ? new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
+                : new StringContent(body.ToString() ?? string.Empty, Encoding.UTF8, "text/plain");
+        return Client.SendAsync(request);
+    }
 }

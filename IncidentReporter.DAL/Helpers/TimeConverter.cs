@@ -1,11 +1,12 @@
-using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
-using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
-using MySql.Data.MySqlClient;
-using Newtonsoft.Json.Linq;
 namespace IncidentReporter.DAL.Helpers;
 
 public static class TimeConverter
 {
-    public static DateTime UtcTime(DateTime local, string timeZoneId) => throw new NotImplementedException();
+    // Wall-clock time in the zone to UTC; a missing or unknown zone id means the time is already UTC.
+    public static DateTime UtcTime(DateTime local, string timeZoneId)
+    {
+        if (!string.IsNullOrWhiteSpace(timeZoneId) && TimeZoneInfo.TryFindSystemTimeZoneById(timeZoneId, out var zone))
+            return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(local, DateTimeKind.Unspecified), zone);
+        return DateTime.SpecifyKind(local, DateTimeKind.Utc);
+    }
 }

@@ -1,9 +1,10 @@
 namespace IncidentReporter.DAL.Models;
 
+// Stored in status columns, where 1 = active. A new action tracker starts Incomplete and is a live row, so also 1.
 public enum RecordStatus
 {
-    Incomplete,
-    Active,
-    Activated,
-    ACTIVE,
+    Active = 1,
+    ACTIVE = Active,
+    Activated = Active,
+    Incomplete = Active,
 }

@@ -1,14 +1,24 @@
+using Dapper;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
-using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
 using MySql.Data.MySqlClient;
-using Newtonsoft.Json.Linq;
 namespace IncidentReporter.DAL.Repositories;
 
 public class IncidentsRepo
 {
+    private readonly string _connectionString;
+
     public IncidentsRepo(string connectionString)
     {
+        _connectionString = connectionString;
     }
-    public LocationDBO? GetLocationByOrgIdAndId(int orgId, int siteId) => throw new NotImplementedException();
+
+    // Active sites only.
+    public LocationDBO? GetLocationByOrgIdAndId(int orgId, int siteId)
+    {
+        using var conn = new MySqlConnection(_connectionString);
+        return conn.QueryFirstOrDefault<LocationDBO>(
+            @"SELECT site_short_code AS SiteShortCode FROM locations
+              WHERE id = @SiteId AND organisation_id = @OrgId AND status = 1",
+            new { OrgId = orgId, SiteId = siteId });
+    }
 }

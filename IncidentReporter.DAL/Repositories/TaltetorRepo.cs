@@ -1,14 +1,14 @@
-using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
-using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
-using MySql.Data.MySqlClient;
-using Newtonsoft.Json.Linq;
 namespace IncidentReporter.DAL.Repositories;
 
+// Same module lookup as OsmoguardRepo.
 public class TaltetorRepo
 {
+    private readonly OsmoguardRepo _modules;
+
     public TaltetorRepo(string connectionString)
     {
+        _modules = new OsmoguardRepo(connectionString);
     }
-    public int GetAcmModuleIdByModuleName(string moduleName) => throw new NotImplementedException();
+
+    public int GetAcmModuleIdByModuleName(string moduleName) => _modules.GetAcmModuleIdByModuleName(moduleName);
 }

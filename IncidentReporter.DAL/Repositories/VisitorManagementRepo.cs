@@ -1,14 +1,22 @@
+using Dapper;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
-using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
 using MySql.Data.MySqlClient;
-using Newtonsoft.Json.Linq;
 namespace IncidentReporter.DAL.Repositories;
 
 public class VisitorManagementRepo
 {
+    private readonly string _connectionString;
+
     public VisitorManagementRepo(string connectionString)
     {
+        _connectionString = connectionString;
     }
-    public Task<VisitorManagementDbo?> GetRecordByIdAsync(int orgId, int id) => throw new NotImplementedException();
+
+    public async Task<VisitorManagementDbo?> GetRecordByIdAsync(int orgId, int id)
+    {
+        using var conn = new MySqlConnection(_connectionString);
+        return await conn.QueryFirstOrDefaultAsync<VisitorManagementDbo>(
+            "SELECT visitor_user_id AS VisitorUserId FROM visitor_management WHERE id = @Id AND organisation_id = @OrgId",
+            new { OrgId = orgId, Id = id });
+    }
 }
