@@ -1,16 +1,19 @@
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
-using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
 using MySql.Data.MySqlClient;
-using Newtonsoft.Json.Linq;
 namespace IncidentReporter.DAL.Repositories;
 
 public class BreakdownMaintenanceRepo
 {
+    private readonly MySqlConnection _conn;
+
     public BreakdownMaintenanceRepo(MySqlConnection conn)
     {
+        _conn = conn;
     }
-    public Task<List<string>> GetExistingBreakdownMaintenanceUidsAsync(int orgId) => throw new NotImplementedException();
-    public Task<int> InsertBreakdownMaintenanceAsync(BreakdownMaintenanceDbo record, MySqlTransaction transaction) => throw new NotImplementedException();
-    public Task InsertBreakdownMaintenanceChecksAsync(BreakdownMaintenanceChecksDbo checks, MySqlTransaction transaction) => throw new NotImplementedException();
+    public Task<List<string>> GetExistingBreakdownMaintenanceUidsAsync(int orgId) =>
+        ModuleRecordSql.GetUidsAsync(_conn, "breakdown_maintenance", orgId);
+    public Task<int> InsertBreakdownMaintenanceAsync(BreakdownMaintenanceDbo record, MySqlTransaction transaction) =>
+        ModuleRecordSql.InsertAsync(_conn, "breakdown_maintenance", record, transaction);
+    public Task InsertBreakdownMaintenanceChecksAsync(BreakdownMaintenanceChecksDbo checks, MySqlTransaction transaction) =>
+        ModuleRecordSql.InsertAsync(_conn, "breakdown_maintenance_checks", checks, transaction);
 }

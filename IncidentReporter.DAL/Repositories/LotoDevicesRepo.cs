@@ -1,20 +1,26 @@
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
-using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
 using MySql.Data.MySqlClient;
-using Newtonsoft.Json.Linq;
 namespace IncidentReporter.DAL.Repositories;
 
 public class LotoDevicesRepo
 {
+    private readonly MySqlConnection _conn;
+
+    // Reads run on a connection of their own (opened and closed per call).
     public LotoDevicesRepo(string connectionString)
     {
+        _conn = new MySqlConnection(connectionString);
     }
     public LotoDevicesRepo(MySqlConnection conn)
     {
+        _conn = conn;
     }
-    public Task<List<string>> GetExistingLotoDevicesUidsAsync(int orgId) => throw new NotImplementedException();
-    public Task<string?> GetLotoDevicesCategoryShortCodeByIdAsync(int orgId, int categoryId, int moduleId) => throw new NotImplementedException();
-    public Task<int> InsertLotoDevicesAsync(LotoDevicesDbo record, MySqlTransaction transaction) => throw new NotImplementedException();
-    public Task InsertLotoDevicesChecksAsync(LotoDevicesChecksDbo checks, MySqlTransaction transaction) => throw new NotImplementedException();
+    public Task<List<string>> GetExistingLotoDevicesUidsAsync(int orgId) =>
+        ModuleRecordSql.GetUidsAsync(_conn, "loto_devices", orgId);
+    public Task<string?> GetLotoDevicesCategoryShortCodeByIdAsync(int orgId, int categoryId, int moduleId) =>
+        ModuleRecordSql.GetCategoryShortCodeAsync(_conn, orgId, categoryId, moduleId);
+    public Task<int> InsertLotoDevicesAsync(LotoDevicesDbo record, MySqlTransaction transaction) =>
+        ModuleRecordSql.InsertAsync(_conn, "loto_devices", record, transaction);
+    public Task InsertLotoDevicesChecksAsync(LotoDevicesChecksDbo checks, MySqlTransaction transaction) =>
+        ModuleRecordSql.InsertAsync(_conn, "loto_devices_checks", checks, transaction);
 }
