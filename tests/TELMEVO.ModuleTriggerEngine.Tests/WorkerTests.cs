@@ -1,0 +1,107 @@
+using System.Text;
+using Dapper;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
+using NsqSharp;
+using TELMEVO.ModuleTriggerEngine.Contracts;
+using TELMEVO.ModuleTriggerEngine.Worker;
+using Xunit;
+
+namespace TELMEVO.ModuleTriggerEngine.Tests;
+
+/// <summary>The program's container and worker against the nsqd stand-in and the test database.</summary>
+public class WorkerTests(NsqdFixture nsqd) : IClassFixture<NsqdFixture>
+{
+    private const int OrgId = 990101;
+
+    [Fact]
+    public async Task Published_event_is_routed_and_logged_as_skipped_when_conditions_fail()
+    {
+        var (configuration, worker) = StartWorker("MODULE_TRIGGER_EVENTS");
+        await using var db = new MySqlConnection(configuration.GetConnectionString("DBConnection"));
+        await db.ExecuteAsync(
+            "DELETE FROM module_trigger_execution_logs WHERE organisation_id = @OrgId; " +
+            "DELETE FROM org_module_trigger_configs WHERE organisation_id = @OrgId; " +
+            "INSERT IGNORE INTO acm_modules (id, module_name) VALUES (1, 'Action Trackers'), (2, 'Breakdown Maintenance'), " +
+            "(3, 'FIR'), (4, 'Inspection V2'), (5, 'Investigations'), (6, 'Last Minute Risk Assessment'), (7, 'LotoDevices'), " +
+            "(8, 'LotoExecution'), (9, 'Pre Startup Safety Review'), (10, 'Quality Management'), (11, 'Safety Alerts'), " +
+            "(12, 'Work Permit V2'), (13, 'Users'), (14, 'Visitor Management')", new { OrgId });
+        var configId = await db.ExecuteScalarAsync<int>(
+            "INSERT INTO org_module_trigger_configs (organisation_id, name, source_module_id, trigger_event, " +
+            "trigger_from_status_id, target_module_id, status, enable_reverse_association, action_type) " +
+            "VALUES (@OrgId, 'worker test', 3, 'status_changed', '[{\"from\":[1],\"to\":[2]}]', 1, 1, 0, 'create_record'); " +
+            "SELECT LAST_INSERT_ID()", new { OrgId });
+
+        await nsqd.PublishAsync("MODULE_TRIGGER_EVENTS", JsonConvert.SerializeObject(new ModuleTriggerEventDto
+        {
+            OrgId = OrgId, SourceModuleId = 3, SourceRecordId = 42, TriggerEvent = "status_changed",
+            CurrentUserId = 7, PreviousStateTypeId = 3, NewStateTypeId = 4
+        }));
+
+        string? status = null;
+        for (var i = 0; i < 150 && status == null; i++)
+        {
+            await Task.Delay(200);
+            status = await db.QueryFirstOrDefaultAsync<string>(
+                "SELECT execution_status FROM module_trigger_execution_logs WHERE organisation_id = @OrgId AND trigger_config_id = @configId",
+                new { OrgId, configId });
+        }
+        await worker.StopAsync(CancellationToken.None);
+        Assert.Equal("skipped", status);
+    }
+
+    [Fact]
+    public async Task Unreadable_body_ends_on_dead_letter_topic_with_its_original_body()
+    {
+        var (_, worker) = StartWorker("MTE_TEST_BAD_BODY");
+        const string body = "this is not a trigger event";
+        await nsqd.PublishAsync("MTE_TEST_BAD_BODY", body);
+
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var dlqConsumer = new Consumer("MTE_TEST_BAD_BODY_DLQ", "test");
+        dlqConsumer.AddHandler(new Collector(received));
+        dlqConsumer.ConnectToNsqd(nsqd.TcpAddress);
+        var json = await received.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        dlqConsumer.Stop();
+        await worker.StopAsync(CancellationToken.None);
+
+        var envelope = JsonConvert.DeserializeObject<DeadLetterEnvelopeDto>(json)!;
+        Assert.Equal(body, envelope.OriginalBody);
+        Assert.Equal("MTE_TEST_BAD_BODY", envelope.SourceTopic);
+        Assert.Equal(1, envelope.Attempts);
+        Assert.NotNull(envelope.ErrorType);
+    }
+
+    private (IConfiguration, TriggerEventWorker) StartWorker(string topic)
+    {
+        var settings = new Dictionary<string, string?>
+        {
+            ["NSQ:NsqdTcpAddress"] = nsqd.TcpAddress,
+            ["NSQ:Topic"] = topic,
+            ["NSQ:Dlq:ProducerNsqdTcpAddress"] = nsqd.TcpAddress,
+            ["NSQ:Dlq:DlqTopic"] = topic + "_DLQ"
+        };
+        if (Environment.GetEnvironmentVariable("MTE_TEST_DB") is { Length: > 0 } testDb)
+            settings["ConnectionStrings:DBConnection"] = testDb;
+        var configuration = new ConfigurationBuilder()
+            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
+            .AddInMemoryCollection(settings)
+            .Build();
+        var services = new ServiceCollection();
+        Program.ConfigureServices(services, configuration);
+        var worker = ActivatorUtilities.CreateInstance<TriggerEventWorker>(services.BuildServiceProvider());
+        worker.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
+        return (configuration, worker);
+    }
+
+    private sealed class Collector(TaskCompletionSource<string> received) : IHandler
+    {
+        public void HandleMessage(Message message)
+        {
+            message.Finish();
+            received.TrySetResult(Encoding.UTF8.GetString(message.Body));
+        }
+    }
+}
