@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 
 namespace TELMEVO.ModuleTriggerEngine.Tests;
 
@@ -11,31 +9,9 @@ public sealed class NsqdFixture : IDisposable
 
     public NsqdFixture()
     {
-        TcpPort = FreePort();
-        HttpPort = FreePort();
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "ModuleTriggerEngine.sln"))) root = Path.GetDirectoryName(root)!;
-        // Built by the solution build next to this test's output configuration; otherwise built and run here.
-        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var dll = Path.Combine(root, "stubs", "nsqd", "bin", configuration, "net10.0", "nsqd.dll");
-        var arguments = File.Exists(dll)
-            ? $"\"{dll}\" {TcpPort} {HttpPort}"
-            : $"run --project \"{Path.Combine(root, "stubs", "nsqd")}\" -- {TcpPort} {HttpPort}";
-        _process = Process.Start(new ProcessStartInfo("dotnet", arguments) { UseShellExecute = false })!;
-
-        var deadline = DateTime.UtcNow.AddSeconds(90);
-        while (true)
-        {
-            try
-            {
-                using var probe = new TcpClient("127.0.0.1", TcpPort);
-                return;
-            }
-            catch (SocketException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-            {
-                Thread.Sleep(200);
-            }
-        }
+        TcpPort = StandIn.FreePort();
+        HttpPort = StandIn.FreePort();
+        _process = StandIn.Start("nsqd", "nsqd", $"{TcpPort} {HttpPort}", TcpPort);
     }
 
     public int TcpPort { get; }
@@ -53,14 +29,5 @@ public sealed class NsqdFixture : IDisposable
     {
         _process.Kill(entireProcessTree: true);
         _process.Dispose();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
