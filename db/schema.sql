@@ -60,7 +60,6 @@ CREATE TABLE module_table_configs (
     module_id INT NOT NULL,
     records_table VARCHAR(64) NULL,
     records_id_column VARCHAR(64) NULL,
-    state_column VARCHAR(64) NULL,
     state_type_column VARCHAR(64) NULL,
     checks_table VARCHAR(64) NULL,
     checks_id_column VARCHAR(64) NULL,
