@@ -55,26 +55,45 @@ public class WorkerTests(NsqdFixture nsqd) : IClassFixture<NsqdFixture>
     [Fact]
     public async Task Unreadable_body_ends_on_dead_letter_topic_with_its_original_body()
     {
-        var (_, worker) = StartWorker("MTE_TEST_BAD_BODY");
         const string body = "this is not a trigger event";
-        await nsqd.PublishAsync("MTE_TEST_BAD_BODY", body);
-
-        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var dlqConsumer = new Consumer("MTE_TEST_BAD_BODY_DLQ", "test");
-        dlqConsumer.AddHandler(new Collector(received));
-        dlqConsumer.ConnectToNsqd(nsqd.TcpAddress);
-        var json = await received.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        dlqConsumer.Stop();
-        await worker.StopAsync(CancellationToken.None);
-
-        var envelope = JsonConvert.DeserializeObject<DeadLetterEnvelopeDto>(json)!;
+        var envelope = await DeadLetterOfAsync("MTE_TEST_BAD_BODY", body);
         Assert.Equal(body, envelope.OriginalBody);
         Assert.Equal("MTE_TEST_BAD_BODY", envelope.SourceTopic);
         Assert.Equal(1, envelope.Attempts);
         Assert.NotNull(envelope.ErrorType);
     }
 
-    private (IConfiguration, TriggerEventWorker) StartWorker(string topic)
+    [Fact]
+    public async Task Event_that_keeps_failing_is_requeued_until_max_attempts_then_dead_lettered()
+    {
+        var body = JsonConvert.SerializeObject(new ModuleTriggerEventDto { OrgId = OrgId, SourceModuleId = 3, TriggerEvent = "created" });
+        var envelope = await DeadLetterOfAsync("MTE_TEST_FAILING", body, new()
+        {
+            ["ConnectionStrings:DBConnection"] = "Server=127.0.0.1;Port=3306;Database=mte_no_such_database;Uid=mte;Pwd=mte;",
+            ["NSQ:MaxAttempts"] = "2",
+            ["NSQ:BaseDelaySeconds"] = "0"
+        });
+        Assert.Equal(2, envelope.Attempts);
+        Assert.Equal(body, envelope.OriginalBody);
+    }
+
+    /// <summary>Publishes the body to the topic of a started worker and waits for its dead-letter envelope.</summary>
+    private async Task<DeadLetterEnvelopeDto> DeadLetterOfAsync(string topic, string body, Dictionary<string, string?>? settings = null)
+    {
+        var (_, worker) = StartWorker(topic, settings);
+        await nsqd.PublishAsync(topic, body);
+
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var dlqConsumer = new Consumer(topic + "_DLQ", "test");
+        dlqConsumer.AddHandler(new Collector(received));
+        dlqConsumer.ConnectToNsqd(nsqd.TcpAddress);
+        var json = await received.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        dlqConsumer.Stop();
+        await worker.StopAsync(CancellationToken.None);
+        return JsonConvert.DeserializeObject<DeadLetterEnvelopeDto>(json)!;
+    }
+
+    private (IConfiguration, TriggerEventWorker) StartWorker(string topic, Dictionary<string, string?>? overrides = null)
     {
         var settings = new Dictionary<string, string?>
         {
@@ -88,6 +107,7 @@ public class WorkerTests(NsqdFixture nsqd) : IClassFixture<NsqdFixture>
         var configuration = new ConfigurationBuilder()
             .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
             .AddInMemoryCollection(settings)
+            .AddInMemoryCollection(overrides ?? [])
             .Build();
         var services = new ServiceCollection();
         Program.ConfigureServices(services, configuration);
