@@ -1,5 +1,4 @@
 using Dapper;
-using TELMEVO.ModuleTriggerEngine.Contracts;
 using Xunit;
 
 namespace TELMEVO.ModuleTriggerEngine.Tests;
@@ -8,42 +7,13 @@ namespace TELMEVO.ModuleTriggerEngine.Tests;
 public class WorkPermitV2Tests(EngineFixture engine)
 {
     [Fact]
-    public async Task Create_record_config_creates_a_permit_with_uid_initial_state_job_type_checks_audit_and_associations()
+    public async Task Create_record_config_creates_a_work_permit_with_its_job_type()
     {
+        var record = await CreateRecordJob.RunAsync(engine, 12, "work_permits_v2", "work_permit", "work_permit_id",
+            "WorkPermitUIDFormatOptions", "OrganisationShortCode/SiteShortCode/WP_TYPE_SHORT_CODE/ThreeDigitSerialNumber");
+        Assert.Equal("ORG/SITE/CAT/00001", record.Uid);
         await using var db = engine.Db();
-        var (orgId, siteId, userId) = await Seed.TenantAsync(db,
-            "[{\"WorkPermitUIDFormatOptions\":{\"Attributes\":[\"OrganisationShortCode\",\"SiteShortCode\",\"WP_TYPE_SHORT_CODE\",\"ThreeDigitSerialNumber\"],\"Separator\":\"/\"}}]");
-        var categoryId = await Seed.InsertAsync(db, "category_configurations", new
-        {
-            organisation_id = orgId, module_id = 12, name = "Hot work", short_code = "HW", status = 1,
-            configuration = "{\"Sections\":[{\"Id\":1,\"Checks\":[{\"Id\":\"1_title\",\"Type\":\"text\",\"Value\":null}," +
-                            "{\"Id\":\"1_link\",\"Type\":\"module-association\",\"Value\":null}]}]}"
-        });
-        var assocConfigId = await Seed.InsertAsync(db, "org_module_association_configs",
-            new { organisation_id = orgId, source_module_id = 12, target_module_id = 1, check_id = "1_link", status = 1 });
-        await Seed.CreateRecordConfigAsync(db, orgId, 3, 12,
-            new { source_type = "static_value", source_static_value = siteId.ToString(), target_type = "db_column", target_db_column = "site_id" },
-            new { source_type = "static_value", source_static_value = categoryId.ToString(), target_type = "db_column", target_db_column = "category_id" },
-            new { source_type = "db_column", source_db_column = "title", target_type = "check_value", target_section_id = 1, target_check_id = "1_title" },
-            new { source_type = "static_value", source_static_value = "[501]", target_type = "check_value", target_section_id = 1, target_check_id = "1_link" });
-
-        await engine.RouteAsync(new ModuleTriggerEventDto
-        {
-            OrgId = orgId, SourceModuleId = 3, SourceRecordId = 77, TriggerEvent = "created", CurrentUserId = userId,
-            SourceDbColumns = new() { ["title"] = "Tank welding" }
-        });
-
-        var wp = await db.QuerySingleAsync<(int Id, string Uid, string State, int StateType)>(
-            "SELECT id, uid, work_permit_state, work_permit_state_type_id FROM work_permits_v2 WHERE organisation_id = @orgId", new { orgId });
-        Assert.Equal(("ORG/SITE/HW/00001", "Draft", 1), (wp.Uid, wp.State, wp.StateType));
-        Assert.Equal([categoryId], await db.QueryAsync<int>(
-            "SELECT category_id FROM work_permits_v2_job_types WHERE work_permit_id = @Id", new { wp.Id }));
-        Assert.Contains("Tank welding", await db.QuerySingleAsync<string>(
-            "SELECT checks FROM work_permits_v2_checks WHERE work_permit_id = @Id", new { wp.Id }));
-        Assert.Equal(1, await db.ExecuteScalarAsync<int>(
-            "SELECT COUNT(*) FROM audit_log_history WHERE module_id = 12 AND entity_id = @Id AND organisation_id = @orgId", new { wp.Id, orgId }));
-        Assert.Equal([501], await db.QueryAsync<int>(
-            "SELECT target_record_id FROM module_record_associations WHERE association_config_id = @assocConfigId AND source_record_id = @Id",
-            new { assocConfigId, wp.Id }));
+        Assert.Equal([record.CategoryId], await db.QueryAsync<int>(
+            "SELECT category_id FROM work_permits_v2_job_types WHERE work_permit_id = @Id", new { record.Id }));
     }
 }
