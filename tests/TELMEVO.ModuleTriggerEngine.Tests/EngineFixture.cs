@@ -21,21 +21,29 @@ public sealed class EngineFixture : IDisposable
         var workflowPort = StandIn.FreePort();
         _workflow = StandIn.Start("workflow", "Workflow",
             $"\"{Path.Combine(StandIn.Root, "stubs", "workflow", "workflows.json")}\" --urls http://127.0.0.1:{workflowPort}", workflowPort);
-        var settings = new Dictionary<string, string?>
+        (Configuration, Services) = BuildServices(new Dictionary<string, string?>
         {
             ["Workflow:BaseUrl"] = $"http://127.0.0.1:{workflowPort}",
             ["NSQ:NsqdTcpAddress"] = Nsqd.TcpAddress,
             ["NSQ:Dlq:ProducerNsqdTcpAddress"] = Nsqd.TcpAddress
-        };
+        });
+    }
+
+    /// <summary>
+    /// The program's container over appsettings.json, the test database (MTE_TEST_DB) and the given settings,
+    /// later ones winning.
+    /// </summary>
+    public static (IConfiguration, ServiceProvider) BuildServices(params Dictionary<string, string?>[] settings)
+    {
+        var builder = new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"));
         if (Environment.GetEnvironmentVariable("MTE_TEST_DB") is { Length: > 0 } testDb)
-            settings["ConnectionStrings:DBConnection"] = testDb;
-        Configuration = new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
-            .AddInMemoryCollection(settings)
-            .Build();
+            builder.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:DBConnection"] = testDb });
+        foreach (var layer in settings)
+            builder.AddInMemoryCollection(layer);
+        var configuration = builder.Build();
         var services = new ServiceCollection();
-        Program.ConfigureServices(services, Configuration);
-        Services = services.BuildServiceProvider();
+        Program.ConfigureServices(services, configuration);
+        return (configuration, services.BuildServiceProvider());
     }
 
     public NsqdFixture Nsqd { get; } = new();

@@ -95,23 +95,14 @@ public class WorkerTests(NsqdFixture nsqd) : IClassFixture<NsqdFixture>
 
     private (IConfiguration, TriggerEventWorker) StartWorker(string topic, Dictionary<string, string?>? overrides = null)
     {
-        var settings = new Dictionary<string, string?>
+        var (configuration, services) = EngineFixture.BuildServices(new Dictionary<string, string?>
         {
             ["NSQ:NsqdTcpAddress"] = nsqd.TcpAddress,
             ["NSQ:Topic"] = topic,
             ["NSQ:Dlq:ProducerNsqdTcpAddress"] = nsqd.TcpAddress,
             ["NSQ:Dlq:DlqTopic"] = topic + "_DLQ"
-        };
-        if (Environment.GetEnvironmentVariable("MTE_TEST_DB") is { Length: > 0 } testDb)
-            settings["ConnectionStrings:DBConnection"] = testDb;
-        var configuration = new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
-            .AddInMemoryCollection(settings)
-            .AddInMemoryCollection(overrides ?? [])
-            .Build();
-        var services = new ServiceCollection();
-        Program.ConfigureServices(services, configuration);
-        var worker = ActivatorUtilities.CreateInstance<TriggerEventWorker>(services.BuildServiceProvider());
+        }, overrides ?? []);
+        var worker = ActivatorUtilities.CreateInstance<TriggerEventWorker>(services);
         worker.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
         return (configuration, worker);
     }
