@@ -1,19 +1,19 @@
 -- The product's modules (ACM ids) and, per module, where its records, state type columns and checks JSON live.
-INSERT INTO acm_modules (id, module_name, name) VALUES
-    (1, 'Action Trackers', 'Action Trackers'),
-    (2, 'Breakdown Maintenance', 'Breakdown Maintenance'),
-    (3, 'FIR', 'FIR'),
-    (4, 'Inspection V2', 'Inspection V2'),
-    (5, 'Investigations', 'Investigations'),
-    (6, 'Last Minute Risk Assessment', 'Last Minute Risk Assessment'),
-    (7, 'LotoDevices', 'LotoDevices'),
-    (8, 'LotoExecution', 'LotoExecution'),
-    (9, 'Pre Startup Safety Review', 'Pre Startup Safety Review'),
-    (10, 'Quality Management', 'Quality Management'),
-    (11, 'Safety Alerts', 'Safety Alerts'),
-    (12, 'Work Permit V2', 'Work Permit V2'),
-    (13, 'Users', 'Users'),
-    (14, 'Visitor Management', 'Visitor Management');
+INSERT INTO acm_modules (id, name) VALUES
+    (1, 'Action Trackers'),
+    (2, 'Breakdown Maintenance'),
+    (3, 'FIR'),
+    (4, 'Inspection V2'),
+    (5, 'Investigations'),
+    (6, 'Last Minute Risk Assessment'),
+    (7, 'LotoDevices'),
+    (8, 'LotoExecution'),
+    (9, 'Pre Startup Safety Review'),
+    (10, 'Quality Management'),
+    (11, 'Safety Alerts'),
+    (12, 'Work Permit V2'),
+    (13, 'Users'),
+    (14, 'Visitor Management');
 
 INSERT INTO module_table_configs
     (module_id, records_table, records_id_column, state_type_column, checks_table, checks_id_column, checks_json_column)

@@ -40,9 +40,7 @@ CREATE TABLE category_configurations (
 
 CREATE TABLE acm_modules (
     id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-    module_name VARCHAR(100) NOT NULL,
-    name VARCHAR(255) NULL,
-    UNIQUE KEY uq_acm_modules_module_name (module_name)
+    name VARCHAR(255) NULL
 ) DEFAULT CHARSET = utf8mb4;
 
 -- An organisation's own display name for a module
@@ -121,7 +119,6 @@ CREATE TABLE users (
     user_name VARCHAR(255) NULL,
     first_name VARCHAR(100) NULL,
     last_name VARCHAR(100) NULL,
-    email_address VARCHAR(255) NULL,
     mobile_number VARCHAR(50) NULL,
     country_code VARCHAR(10) NULL,
     country_id INT NULL,
@@ -131,7 +128,6 @@ CREATE TABLE users (
 
 CREATE TABLE countries (
     id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-    name VARCHAR(100) NULL,
     country_code VARCHAR(10) NOT NULL,
     KEY ix_countries_code (country_code)
 ) DEFAULT CHARSET = utf8mb4;
@@ -204,8 +200,6 @@ CREATE TABLE visitor_management_checks (
     organisation_id INT NOT NULL,
     checks LONGTEXT NULL,
     status TINYINT NOT NULL DEFAULT 1,
-    modified_by INT NULL,
-    modified_on DATETIME NULL,
     KEY ix_visitor_management_checks_vm (visitor_management_id, organisation_id)
 ) DEFAULT CHARSET = utf8mb4;
 

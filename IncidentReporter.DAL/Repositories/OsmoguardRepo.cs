@@ -16,7 +16,7 @@ public class OsmoguardRepo
     {
         using var conn = new MySqlConnection(_connectionString);
         return conn.ExecuteScalar<int?>(
-            "SELECT id FROM acm_modules WHERE module_name = @ModuleName LIMIT 1", new { ModuleName = moduleName }) ?? 0;
+            "SELECT id FROM acm_modules WHERE name = @ModuleName LIMIT 1", new { ModuleName = moduleName }) ?? 0;
     }
 
     public string? GetCustomNameForModuleByModuleName(int orgId, string moduleName)
@@ -25,7 +25,7 @@ public class OsmoguardRepo
         return conn.ExecuteScalar<string?>(
             @"SELECT c.custom_name FROM org_module_custom_names c
               JOIN acm_modules m ON m.id = c.module_id
-              WHERE c.organisation_id = @OrgId AND m.module_name = @ModuleName LIMIT 1",
+              WHERE c.organisation_id = @OrgId AND m.name = @ModuleName LIMIT 1",
             new { OrgId = orgId, ModuleName = moduleName });
     }
 }

@@ -350,7 +350,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                                     CreatedByUserId = createdByUserId,
                                     Parameters = notificationParameters,
                                     ActorContext = TargetActorContextHelper.FromChecks(checksJson),
-                                    Notifications = initialState.Notifications ?? new List<IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow.WorkflowTransitionNotificationDto>()
+                                    Notifications = initialState.Notifications ?? new()
                                 }).ConfigureAwait(false);
                             }
                         }

@@ -16,7 +16,6 @@ public class Message
     internal Message(Connection connection, byte[] frame)
     {
         _connection = connection;
-        Timestamp = BinaryPrimitives.ReadInt64BigEndian(frame);
         Attempts = BinaryPrimitives.ReadUInt16BigEndian(frame.AsSpan(8));
         Id = Encoding.ASCII.GetString(frame, 10, 16);
         Body = frame[26..];
@@ -25,7 +24,6 @@ public class Message
     public string Id { get; }
     public byte[] Body { get; }
     public int Attempts { get; }
-    public long Timestamp { get; }
     public bool HasResponded { get; private set; }
 
     public void Finish()
