@@ -1,20 +1,25 @@
 using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
+
 namespace IncidentReporter.DAL.Helpers;
 
 public static class HttpRequestHelper
 {
     private static readonly HttpClient Client = new();
 
-    // Reads the body as JSON (property names match case-insensitively); null for an empty body.
+    /// <summary>
+    /// Reads the body as JSON (property names match case-insensitively); null for an empty body.
+    /// </summary>
     public static async Task<T?> DeserializeHttpResponseAsync<T>(HttpResponseMessage response)
     {
         var body = await response.Content.ReadAsStringAsync();
         return string.IsNullOrWhiteSpace(body) ? default : JsonConvert.DeserializeObject<T>(body);
     }
 
-    // Body sent as JSON when isJson, else as plain text; token sent as a bearer token.
+    /// <summary>
+    /// Body sent as JSON when isJson, else as plain text; token sent as a bearer token.
+    /// </summary>
     public static Task<HttpResponseMessage> SendRequestAsync(string url, HttpMethod method, Dictionary<string, string>? headers, object? body, bool isJson, string? token)
     {
         var request = new HttpRequestMessage(method, url);

@@ -1,7 +1,10 @@
 namespace IncidentReporter.DAL.Helpers;
 
-// Portal:SubdomainHostPatterns = "host=pattern;host=pattern", e.g. "portal.example.com={subdomain}.example.com":
-// a URL on a listed host gets the pattern as its host, with {subdomain} replaced by the organisation's sub-domain.
+/// <summary>
+/// Portal:SubdomainHostPatterns = "host=pattern;host=pattern", e.g.
+/// "portal.example.com={subdomain}.example.com": a URL on a listed host gets the pattern as its host,
+/// with {subdomain} replaced by the organisation's sub-domain.
+/// </summary>
 public static class SubDomainUrlHelper
 {
     public static string Apply(string url, string subdomain, Dictionary<string, string> patterns)

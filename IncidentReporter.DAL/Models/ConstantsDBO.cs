@@ -1,6 +1,8 @@
 namespace IncidentReporter.DAL.Models;
 
-// Check labels ("Check" of a checks JSON entry) read by name, compared case-insensitively.
+/// <summary>
+/// Check labels ("Check" of a checks JSON entry) read by name, compared case-insensitively.
+/// </summary>
 public static class ConstantsDBO
 {
     public static readonly string[] ExpectedDueDateKeys = ["Expected Due Date", "Due Date", "Target Date", "Target Completion Date"];

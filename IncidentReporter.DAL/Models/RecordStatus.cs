@@ -1,6 +1,9 @@
 namespace IncidentReporter.DAL.Models;
 
-// Stored in status columns, where 1 = active. A new action tracker starts Incomplete and is a live row, so also 1.
+/// <summary>
+/// Stored in status columns, where 1 = active. A new action tracker starts Incomplete and is a live row,
+/// so also 1.
+/// </summary>
 public enum RecordStatus
 {
     Active = 1,

@@ -2,6 +2,7 @@ using Dapper;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class ActionTrackersRepo
@@ -12,6 +13,7 @@ public class ActionTrackersRepo
     {
         _connectionString = connectionString;
     }
+
     public async Task<ActionTrackerShortCodesBulkDto> GetActionTrackerShortCodesBulk(int orgId, int categoryId, int moduleId, List<int> siteIds)
     {
         using var conn = new MySqlConnection(_connectionString);
@@ -26,16 +28,20 @@ public class ActionTrackersRepo
             SiteShortCodes = sites.ToDictionary(s => s.Id, s => s.ShortCode)
         };
     }
+
     public async Task<List<string>> GetExistingActionTrackerUids(int orgId)
     {
         using var conn = new MySqlConnection(_connectionString);
         return await ModuleRecordSql.GetUidsAsync(conn, "action_trackers", orgId);
     }
-    // Ids in input order.
+
+    /// <summary>Ids in input order.</summary>
     public Task<List<int>> InsertActionTrackersBulkAsync(List<ActionTrackersDbo> trackers, MySqlConnection conn, MySqlTransaction transaction) =>
         ModuleRecordSql.InsertAllAsync(conn, "action_trackers", trackers, transaction);
+
     public Task InsertChecksBulkAsync(List<ActionTrackerChecksDbo> checks, MySqlConnection conn, MySqlTransaction transaction) =>
         ModuleRecordSql.InsertAllAsync(conn, "action_trackers_checks", checks, transaction);
+
     public Task InsertActionTrackerAssigneesAsync(List<ActionTrackersAssigneesDbo> assignees, MySqlConnection conn, MySqlTransaction transaction) =>
         ModuleRecordSql.InsertAllAsync(conn, "action_trackers_assignees", assignees, transaction);
 }

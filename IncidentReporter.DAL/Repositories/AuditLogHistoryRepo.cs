@@ -2,6 +2,7 @@ using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class AuditLogHistoryRepo
@@ -13,7 +14,7 @@ public class AuditLogHistoryRepo
         _connectionString = connectionString;
     }
 
-    // Old value, new value and transition are stored as JSON text.
+    /// <summary>Old value, new value and transition are stored as JSON text.</summary>
     public async Task InsertAuditLogRecordAsync(AuditLogRecordsDbo record)
     {
         using var conn = new MySqlConnection(_connectionString);

@@ -1,5 +1,6 @@
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class BreakdownMaintenanceRepo
@@ -10,10 +11,13 @@ public class BreakdownMaintenanceRepo
     {
         _conn = conn;
     }
+
     public Task<List<string>> GetExistingBreakdownMaintenanceUidsAsync(int orgId) =>
         ModuleRecordSql.GetUidsAsync(_conn, "breakdown_maintenance", orgId);
+
     public Task<int> InsertBreakdownMaintenanceAsync(BreakdownMaintenanceDbo record, MySqlTransaction transaction) =>
         ModuleRecordSql.InsertAsync(_conn, "breakdown_maintenance", record, transaction);
+
     public Task InsertBreakdownMaintenanceChecksAsync(BreakdownMaintenanceChecksDbo checks, MySqlTransaction transaction) =>
         ModuleRecordSql.InsertAsync(_conn, "breakdown_maintenance_checks", checks, transaction);
 }

@@ -1,9 +1,10 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
-// Participant rows and quiz attempts count only while status = 1.
+/// <summary>Participant rows and quiz attempts count only while status = 1.</summary>
 public class CoursesRepo
 {
     private readonly string _connectionString;

@@ -1,6 +1,7 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class FirRepo
@@ -11,16 +12,20 @@ public class FirRepo
     {
         _connectionString = connectionString;
     }
+
     public async Task<List<string>> GetExistingFirUids(int orgId)
     {
         using var conn = new MySqlConnection(_connectionString);
         return await ModuleRecordSql.GetUidsAsync(conn, "fir", orgId);
     }
+
     public Task<int> InsertFirAsync(FirDbo fir, MySqlConnection conn, MySqlTransaction transaction) =>
         ModuleRecordSql.InsertAsync(conn, "fir", fir, transaction);
+
     public Task InsertFirChecksAsync(FirChecksDbo checks, MySqlConnection conn, MySqlTransaction transaction) =>
         ModuleRecordSql.InsertAsync(conn, "fir_checks", checks, transaction);
-    // The FIR tables are fixed here, so firModuleId is not needed to find them.
+
+    /// <summary>The FIR tables are fixed here, so firModuleId is not needed to find them.</summary>
     public async Task<FirDetailsDto?> GetFirDetailsByIdAsync(int orgId, int firModuleId, int firId)
     {
         using var conn = new MySqlConnection(_connectionString);

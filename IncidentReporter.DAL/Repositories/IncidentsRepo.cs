@@ -1,6 +1,7 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class IncidentsRepo
@@ -12,7 +13,7 @@ public class IncidentsRepo
         _connectionString = connectionString;
     }
 
-    // Active sites only.
+    /// <summary>Active sites only.</summary>
     public LocationDBO? GetLocationByOrgIdAndId(int orgId, int siteId)
     {
         using var conn = new MySqlConnection(_connectionString);

@@ -1,6 +1,7 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class InvestigationsRepo
@@ -11,16 +12,22 @@ public class InvestigationsRepo
     {
         _connectionString = connectionString;
     }
+
     public async Task<List<string>> GetExistingInvestigationsUidsAsync(int orgId)
     {
         using var conn = new MySqlConnection(_connectionString);
         return await ModuleRecordSql.GetUidsAsync(conn, "investigations", orgId, "investigation_uid");
     }
+
     public Task<int> InsertInvestigationAsync(InvestigationDbo investigation, MySqlConnection conn, MySqlTransaction transaction) =>
         ModuleRecordSql.InsertAsync(conn, "investigations", investigation, transaction);
+
     public Task InsertInvestigationChecksAsync(InvestigationChecksDbo checks, MySqlConnection conn, MySqlTransaction transaction) =>
         ModuleRecordSql.InsertAsync(conn, "investigations_checks", checks, transaction);
-    // The oldest active link between the investigation and a FIR, in either direction.
+
+    /// <summary>
+    /// The oldest active link between the investigation and a FIR, in either direction.
+    /// </summary>
     public async Task<int?> GetAssociatedFirIdAsync(int orgId, int investigationId, int investigationModuleId, int firModuleId)
     {
         using var conn = new MySqlConnection(_connectionString);

@@ -2,16 +2,21 @@ using System.Data;
 using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
-// Every method works on the connection it is given (opened here when closed) and the given transaction.
+/// <summary>
+/// Every method works on the connection it is given (opened here when closed) and the given transaction.
+/// </summary>
 public class ModuleRecordAssociationsRepo
 {
     public ModuleRecordAssociationsRepo(MySqlConnection conn)
     {
     }
 
-    // Category-scoped and generic (category_id NULL) configs; a null category matches only generic ones.
+    /// <summary>
+    /// Category-scoped and generic (category_id NULL) configs; a null category matches only generic ones.
+    /// </summary>
     public async Task<List<OrgModuleAssociationConfigDbo>> GetActiveConfigsBySourceModuleAsync(int orgId, int sourceModuleId, int? categoryId, MySqlConnection conn, MySqlTransaction transaction)
     {
         var rows = await (await OpenAsync(conn)).QueryAsync<OrgModuleAssociationConfigDbo>(
@@ -25,7 +30,10 @@ public class ModuleRecordAssociationsRepo
         return rows.ToList();
     }
 
-    // Inserts each link, or reactivates and refreshes the existing one (same config, source and target record).
+    /// <summary>
+    /// Inserts each link, or reactivates and refreshes the existing one (same config, source and
+    /// target record).
+    /// </summary>
     public async Task UpsertAssociationsAsync(List<ModuleRecordAssociationDbo> associations, MySqlConnection conn, MySqlTransaction? transaction)
     {
         await (await OpenAsync(conn)).ExecuteAsync(
@@ -39,7 +47,9 @@ public class ModuleRecordAssociationsRepo
             associations, transaction);
     }
 
-    // Deactivates every active link of this config and source record whose target is not kept.
+    /// <summary>
+    /// Deactivates every active link of this config and source record whose target is not kept.
+    /// </summary>
     public async Task DeactivateStaleAssociationsAsync(int associationConfigId, int sourceModuleId, int sourceRecordId, List<int> keepTargetRecordIds, int modifiedBy, MySqlConnection conn, MySqlTransaction transaction)
     {
         var sql = @"UPDATE module_record_associations
@@ -53,8 +63,10 @@ public class ModuleRecordAssociationsRepo
             transaction);
     }
 
-    // Active links from the given source records. The association table is the only list of links here, so
-    // preferAssociatedList does not change the result.
+    /// <summary>
+    /// Active links from the given source records. The association table is the only list of links here,
+    /// so preferAssociatedList does not change the result.
+    /// </summary>
     public async Task<List<ModuleAssociationLinkDto>> FetchAssociationLinksAsync(int orgId, int sourceModuleId, List<int> sourceRecordIds, MySqlConnection conn, bool preferAssociatedList)
     {
         if (sourceRecordIds.Count == 0) return new List<ModuleAssociationLinkDto>();
@@ -66,7 +78,9 @@ public class ModuleRecordAssociationsRepo
         return rows.ToList();
     }
 
-    // Active links pointing at the given records, with the other (source) side reported as target.
+    /// <summary>
+    /// Active links pointing at the given records, with the other (source) side reported as target.
+    /// </summary>
     public async Task<List<ModuleAssociationLinkDto>> FetchReverseAssociationLinksAsync(int orgId, int sourceModuleId, List<int> sourceRecordIds, MySqlConnection conn)
     {
         if (sourceRecordIds.Count == 0) return new List<ModuleAssociationLinkDto>();
@@ -86,7 +100,7 @@ public class ModuleRecordAssociationsRepo
             new { ModuleId = moduleId });
     }
 
-    // Table and column names come from module_table_configs.
+    /// <summary>Table and column names come from module_table_configs.</summary>
     public static async Task<string?> GetSourceChecksJsonAsync(string checksTable, string checksIdColumn, string checksJsonColumn, int recordId, int orgId, MySqlConnection conn)
     {
         return await (await OpenAsync(conn)).ExecuteScalarAsync<string?>(

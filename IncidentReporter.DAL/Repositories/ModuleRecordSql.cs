@@ -2,10 +2,13 @@ using System.Data;
 using System.Text.RegularExpressions;
 using Dapper;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
-// SQL shared by the module record repositories. A row's columns are the snake_case names of its
-// properties (enums are stored as int); a closed connection is opened (Dapper does so for reads).
+/// <summary>
+/// SQL shared by the module record repositories. A row's columns are the snake_case names of its
+/// properties (enums are stored as int); a closed connection is opened (Dapper does so for reads).
+/// </summary>
 internal static class ModuleRecordSql
 {
     public static async Task<int> InsertAsync(MySqlConnection conn, string table, object row, MySqlTransaction? transaction)

@@ -1,6 +1,7 @@
 using Dapper;
 using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class ModuleStatusRepo
@@ -11,8 +12,11 @@ public class ModuleStatusRepo
     {
         _connectionString = connectionString;
     }
-    // Where the module's records live comes from module_table_configs; the change is written to
-    // module_record_status_history.
+
+    /// <summary>
+    /// Where the module's records live comes from module_table_configs; the change is written to
+    /// module_record_status_history.
+    /// </summary>
     public async Task<UpdateModuleStatusResultDto> UpdateStatusAsync(int orgId, int moduleId, int recordId, UpdateModuleStatusRequestDto request)
     {
         using var conn = new MySqlConnection(_connectionString);

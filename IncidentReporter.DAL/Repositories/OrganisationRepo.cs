@@ -1,6 +1,7 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class OrganisationRepo

@@ -1,5 +1,6 @@
 using Dapper;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class OsmoguardRepo
@@ -11,7 +12,7 @@ public class OsmoguardRepo
         _connectionString = connectionString;
     }
 
-    // 0 when no module has that name.
+    /// <summary>0 when no module has that name.</summary>
     public int GetAcmModuleIdByModuleName(string moduleName)
     {
         using var conn = new MySqlConnection(_connectionString);

@@ -1,6 +1,6 @@
 namespace IncidentReporter.DAL.Repositories;
 
-// Same module lookup as OsmoguardRepo.
+/// <summary>Same module lookup as OsmoguardRepo.</summary>
 public class TaltetorRepo
 {
     private readonly OsmoguardRepo _modules;

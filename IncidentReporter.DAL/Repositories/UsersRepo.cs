@@ -1,6 +1,7 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
+
 namespace IncidentReporter.DAL.Repositories;
 
 public class UsersRepo
@@ -22,7 +23,7 @@ public class UsersRepo
             new { UserId = userId, OrgId = orgId }).ToList();
     }
 
-    // The user's name and photo, for a user who belongs to the organisation.
+    /// <summary>The user's name and photo, for a user who belongs to the organisation.</summary>
     public async Task<UserOrganisationDBO?> GetUserDetailsAsync(int userId, int orgId)
     {
         using var conn = Connect();
@@ -35,7 +36,7 @@ public class UsersRepo
             new { UserId = userId, OrgId = orgId });
     }
 
-    // The organisation's default visitor roles.
+    /// <summary>The organisation's default visitor roles.</summary>
     public List<int> GetAcmRoleIdByOrgId(int orgId)
     {
         using var conn = Connect();
@@ -44,7 +45,7 @@ public class UsersRepo
             new { OrgId = orgId }).ToList();
     }
 
-    // 0 when the code is unknown.
+    /// <summary>0 when the code is unknown.</summary>
     public int GetCountryIdByCountryCode(string countryCode)
     {
         using var conn = Connect();
@@ -52,7 +53,7 @@ public class UsersRepo
             "SELECT id FROM countries WHERE country_code = @CountryCode LIMIT 1", new { CountryCode = countryCode.Trim() }) ?? 0;
     }
 
-    // Returns the new users.id.
+    /// <summary>Returns the new users.id.</summary>
     public int InsertAllTypeUser(UserDBO user)
     {
         using var conn = Connect();
@@ -72,7 +73,7 @@ public class UsersRepo
             });
     }
 
-    // The user's existing login at the organisation, if any.
+    /// <summary>The user's existing login at the organisation, if any.</summary>
     public UserLoginDBO? GetUserLoginRecordByEmail(int userId, int orgId)
     {
         using var conn = Connect();
@@ -82,7 +83,7 @@ public class UsersRepo
             new { UserId = userId, OrgId = orgId });
     }
 
-    // Returns the new user_logins.id.
+    /// <summary>Returns the new user_logins.id.</summary>
     public int InsertUserLoginDetails(UserLoginDBO login)
     {
         using var conn = Connect();
@@ -101,7 +102,7 @@ public class UsersRepo
             new { UserId = userId, OrgId = orgId });
     }
 
-    // The enum columns hold the member names.
+    /// <summary>The enum columns hold the member names.</summary>
     public void InsertUserOrganisation(UserOrganisationDBO userOrganisation)
     {
         using var conn = Connect();

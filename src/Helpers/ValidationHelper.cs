@@ -1516,26 +1516,20 @@ public class ValidationHelper(ILogger logger) : IValidationHelper
         string finalUid = string.Empty;
         int serialNumber = 1;
 
-        // The serial slot is marked by an empty part. Joining it produces a doubled separator, and
-        // the serial is written into that gap. For example, parts ["WP", "", "ORG"] join to
-        // "WP//ORG", which becomes "WP/00001/ORG". When the slot is last, the joined string ends
-        // with the separator and the serial is appended instead. The attribute is named
+        // The serial slot is the part at the position of ThreeDigitSerialNumber in the format's
+        // attributes; the serial is written into that part and the parts are joined again. For
+        // example, parts ["WP", "", "ORG"] become "WP/00001/ORG". The attribute is named
         // ThreeDigitSerialNumber, but the serial is padded to five digits.
         if (formatOptions.Attributes.Contains(WorkPermitUidAttribute.ThreeDigitSerialNumber.ToString()))
         {
+            var serialIndex = formatOptions.Attributes.IndexOf(WorkPermitUidAttribute.ThreeDigitSerialNumber.ToString());
             // Serials are probed upwards from 1 until a UID not yet in existingUids is found, so
             // the first free number is used rather than the highest plus one. If 00001 and 00003
             // exist, the result takes 00002.
             do
             {
-                var sequentialPart = serialNumber.ToString("D5");
-                finalUid = combinedUid.Replace(separator + separator, separator + sequentialPart + separator);
-
-                if (finalUid.EndsWith(separator))
-                {
-                    finalUid += sequentialPart;
-                }
-
+                parts[serialIndex] = serialNumber.ToString("D5");
+                finalUid = string.Join(separator, parts);
                 serialNumber++;
             }
             while (existingUids.Contains(finalUid));

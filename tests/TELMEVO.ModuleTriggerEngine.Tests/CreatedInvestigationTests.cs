@@ -136,8 +136,9 @@ public class CreatedInvestigationTests(EngineFixture engine)
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var consumer = new Consumer(engine.Configuration["Notifications:OrchestratorTopicName"]!, "test");
         // The topic may hold other tests' notifications: only this organisation's are kept.
-        consumer.AddHandler(new Collector(message =>
+        consumer.AddHandler(new Collector(body =>
         {
+            var message = JsonConvert.DeserializeObject<NotificationOrchestratorRequestDto>(body)!;
             if (message.EntityContext?.Parameters?.GetValueOrDefault("orgId") != source.OrgId.ToString()) return;
             messages.Add(message);
             if (messages.Count == 2) done.TrySetResult();
@@ -154,14 +155,5 @@ public class CreatedInvestigationTests(EngineFixture engine)
         var investigator = messages.Single(m => m.TemplateId == 102);
         Assert.Equal("Investigator", investigator.NotifyDynamicActor);
         Assert.Equal([source.UserId], investigator.ActorContext!["Investigator"]);
-    }
-
-    private sealed class Collector(Action<NotificationOrchestratorRequestDto> onMessage) : IHandler
-    {
-        public void HandleMessage(Message message)
-        {
-            message.Finish();
-            onMessage(JsonConvert.DeserializeObject<NotificationOrchestratorRequestDto>(Encoding.UTF8.GetString(message.Body))!);
-        }
     }
 }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Text;
+using NsqSharp;
 
 namespace TELMEVO.ModuleTriggerEngine.Tests;
 
@@ -29,5 +31,15 @@ public sealed class NsqdFixture : IDisposable
     {
         _process.Kill(entireProcessTree: true);
         _process.Dispose();
+    }
+}
+
+/// <summary>Finishes each message of a test's consumer and hands its body on.</summary>
+public sealed class Collector(Action<string> onBody) : IHandler
+{
+    public void HandleMessage(Message message)
+    {
+        message.Finish();
+        onBody(Encoding.UTF8.GetString(message.Body));
     }
 }

@@ -8,39 +8,42 @@ namespace TELMEVO.ModuleTriggerEngine.Tests;
 
 /// <summary>The router's rules that every job rests on, and the choice of active configs.</summary>
 [Collection("engine")]
-public class RouterTests(EngineFixture engine)
+public class RouterTests(EngineFixture engine) : IAsyncLifetime
 {
     private const int OrgId = 990201;
 
-    private async Task<int> InsertConfigAsync(int targetModuleId, int status = 1, int? sourceModuleTypeId = null, string? conditions = null)
+    /// <summary>Deletes what an earlier run left for the organisation.</summary>
+    public async Task InitializeAsync()
+    {
+        await using var db = engine.Db();
+        await db.ExecuteAsync(
+            "DELETE FROM module_trigger_execution_logs WHERE organisation_id = @OrgId; " +
+            "DELETE FROM org_module_trigger_configs WHERE organisation_id = @OrgId", new { OrgId });
+    }
+
+    public Task DisposeAsync() => Task.CompletedTask;
+
+    private async Task<int> InsertConfigAsync(int targetModuleId, int status = 1, int? sourceModuleTypeId = null)
     {
         await using var db = engine.Db();
         return await db.ExecuteScalarAsync<int>(
             "INSERT INTO org_module_trigger_configs (organisation_id, name, source_module_id, trigger_event, " +
-            "source_module_type_id, condition_check_id, target_module_id, status, enable_reverse_association, action_type) " +
-            "VALUES (@OrgId, 'router test', 3, 'created', @sourceModuleTypeId, @conditions, @targetModuleId, @status, 0, 'create_record'); " +
-            "SELECT LAST_INSERT_ID()", new { OrgId, targetModuleId, status, sourceModuleTypeId, conditions });
+            "source_module_type_id, target_module_id, status, enable_reverse_association, action_type) " +
+            "VALUES (@OrgId, 'router test', 3, 'created', @sourceModuleTypeId, @targetModuleId, @status, 0, 'create_record'); " +
+            "SELECT LAST_INSERT_ID()", new { OrgId, targetModuleId, status, sourceModuleTypeId });
     }
 
-    private async Task<List<string>> RouteAndReadLogAsync(int configId, int sourceRecordId, string? checksJson = null)
+    private async Task<List<string>> RouteAndReadLogAsync(int configId, int sourceRecordId)
     {
         await engine.RouteAsync(new ModuleTriggerEventDto
         {
             OrgId = OrgId, SourceModuleId = 3, SourceRecordId = sourceRecordId, TriggerEvent = "created",
-            CurrentUserId = 7, SourceChecksJson = checksJson
+            CurrentUserId = 7
         });
         await using var db = engine.Db();
         return (await db.QueryAsync<string>(
             "SELECT execution_status FROM module_trigger_execution_logs WHERE trigger_config_id = @configId AND source_record_id = @sourceRecordId ORDER BY id",
             new { configId, sourceRecordId })).ToList();
-    }
-
-    [Fact]
-    public async Task Config_whose_check_condition_fails_is_logged_as_skipped()
-    {
-        var configId = await InsertConfigAsync(99, conditions: "[{\"checkId\":\"severity\",\"operator\":\"equals\",\"value\":\"High\"}]");
-        Assert.Equal(["skipped"], await RouteAndReadLogAsync(configId, 1,
-            "[{\"Id\":1,\"Checks\":[{\"Id\":\"severity\",\"Value\":{\"OptionText\":\"Low\"}}]}]"));
     }
 
     [Fact]
@@ -75,6 +78,6 @@ public class RouterTests(EngineFixture engine)
         using var scope = engine.Services.CreateScope();
         var configs = await scope.ServiceProvider.GetRequiredService<ITriggerConfigRepository>()
             .GetActiveConfigsAsync(OrgId, 3, "created", 5);
-        Assert.Equal([any, sameType], configs.Select(c => c.Id).Where(id => id >= any).Order());
+        Assert.Equal([any, sameType], configs.Select(c => c.Id).Order());
     }
 }

@@ -1,4 +1,3 @@
-using System.Text;
 using Dapper;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,11 +22,7 @@ public class WorkerTests(NsqdFixture nsqd) : IClassFixture<NsqdFixture>
         await using var db = new MySqlConnection(configuration.GetConnectionString("DBConnection"));
         await db.ExecuteAsync(
             "DELETE FROM module_trigger_execution_logs WHERE organisation_id = @OrgId; " +
-            "DELETE FROM org_module_trigger_configs WHERE organisation_id = @OrgId; " +
-            "INSERT IGNORE INTO acm_modules (id, module_name) VALUES (1, 'Action Trackers'), (2, 'Breakdown Maintenance'), " +
-            "(3, 'FIR'), (4, 'Inspection V2'), (5, 'Investigations'), (6, 'Last Minute Risk Assessment'), (7, 'LotoDevices'), " +
-            "(8, 'LotoExecution'), (9, 'Pre Startup Safety Review'), (10, 'Quality Management'), (11, 'Safety Alerts'), " +
-            "(12, 'Work Permit V2'), (13, 'Users'), (14, 'Visitor Management')", new { OrgId });
+            "DELETE FROM org_module_trigger_configs WHERE organisation_id = @OrgId", new { OrgId });
         var configId = await db.ExecuteScalarAsync<int>(
             "INSERT INTO org_module_trigger_configs (organisation_id, name, source_module_id, trigger_event, " +
             "trigger_from_status_id, target_module_id, status, enable_reverse_association, action_type) " +
@@ -85,7 +80,7 @@ public class WorkerTests(NsqdFixture nsqd) : IClassFixture<NsqdFixture>
 
         var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var dlqConsumer = new Consumer(topic + "_DLQ", "test");
-        dlqConsumer.AddHandler(new Collector(received));
+        dlqConsumer.AddHandler(new Collector(body => received.TrySetResult(body)));
         dlqConsumer.ConnectToNsqd(nsqd.TcpAddress);
         var json = await received.Task.WaitAsync(TimeSpan.FromSeconds(60));
         dlqConsumer.Stop();
@@ -105,14 +100,5 @@ public class WorkerTests(NsqdFixture nsqd) : IClassFixture<NsqdFixture>
         var worker = ActivatorUtilities.CreateInstance<TriggerEventWorker>(services);
         worker.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
         return (configuration, worker);
-    }
-
-    private sealed class Collector(TaskCompletionSource<string> received) : IHandler
-    {
-        public void HandleMessage(Message message)
-        {
-            message.Finish();
-            received.TrySetResult(Encoding.UTF8.GetString(message.Body));
-        }
     }
 }

@@ -3,6 +3,7 @@ using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
 using IncidentReporter.DAL.Models.DTOs.ModuleStatus;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
+
 namespace IncidentReporter.DAL.Models.DTOs.Fir;
 
 public class AuditLogFirRequestDto
