@@ -53,7 +53,7 @@ namespace TELMEVO.ModuleTriggerEngine.Helpers
                 foreach (var section in sectionsArray)
                 {
                     // SectionId takes precedence over Id; sections with neither are skipped.
-                    int? sectionId = section["SectionId"]?.Value<int>() ?? section["Id"]?.Value<int>();
+                    int? sectionId = section["SectionId"]?.Value<int?>() ?? section["Id"]?.Value<int?>();
                     if (sectionId == null) continue;
 
                     var checksArray = section["Checks"] as JArray;
@@ -182,7 +182,7 @@ namespace TELMEVO.ModuleTriggerEngine.Helpers
             foreach (var section in sections)
             {
                 // Section id is read the same way as in the mapping loop so the skip key matches.
-                var sectionId = section["SectionId"]?.Value<int>() ?? section["Id"]?.Value<int>();
+                var sectionId = section["SectionId"]?.Value<int?>() ?? section["Id"]?.Value<int?>();
                 if (section["Checks"] is not JArray checksArray)
                     continue;
 

@@ -33,7 +33,7 @@ public static class ChecksDateHelper
     /// </summary>
     public static DateTime? ExtractUtcDate(JToken? checks, IEnumerable<string> checkNames, string timeZoneId)
     {
-        var sections = (checks?["Sections"]) as JArray;
+        var sections = (checks as JObject)?["Sections"] as JArray;
         if (sections == null || checkNames == null)
             return null;
 

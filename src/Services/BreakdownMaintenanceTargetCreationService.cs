@@ -244,10 +244,9 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                 // Sync module associations
                 await ModuleAssociationHelper.SyncAssociationsAsync(
                     conn, transaction, orgId, _breakdownMaintenanceModuleId, bdmId, categoryId,
-                    JObject.Parse(checksJson), createdByUserId).ConfigureAwait(false);
+                    sourceTokenForActionChecks, createdByUserId).ConfigureAwait(false);
 
                 // Commit comes only after the record, checks and associations are all written.
-                // JObject.Parse above throws on non-object JSON, which rolls everything back.
                 transaction.Commit();
 
                 _logger.Information<int, string>(

@@ -248,8 +248,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
 
                 // Build initialActionChecks: parse source checksJson, embed transition history per check
                 JToken? sourceTokenForActionChecks = null;
-                // An unparseable checksJson leaves action and list-page checks null. The later
-                // JObject.Parse would then throw and roll the insert back.
+                // An unparseable checksJson leaves action and list-page checks null.
                 try { sourceTokenForActionChecks = JToken.Parse(checksJson); } catch { }
                 string? initialActionChecksJson = null;
                 string? listPageChecksJson = null;
@@ -283,7 +282,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                 // Sync module associations
                 await ModuleAssociationHelper.SyncAssociationsAsync(
                     conn, transaction, orgId, _firModuleId, firId, categoryId,
-                    JObject.Parse(checksJson), createdByUserId).ConfigureAwait(false);
+                    sourceTokenForActionChecks, createdByUserId).ConfigureAwait(false);
 
                 // Commit covers the FIR row, its checks and the association sync together.
                 transaction.Commit();

@@ -269,12 +269,9 @@ public class InspectionV2TargetCreationService : ITargetRecordCreationService
         // not be parsed.
         if (draft.ChecksToken is not null)
         {
-            // The checks JSON is parsed again as a JObject here, so a checks payload whose root is
-            // an array or a scalar throws at this point and rolls the whole insert back, even
-            // though ParseChecks accepted it as a JToken.
             await ModuleAssociationHelper.SyncAssociationsAsync(
                 conn, transaction, draft.OrgId, _inspectionV2ModuleId, inspectionId,
-                draft.CategoryId, JObject.Parse(draft.ChecksJson), draft.UserId).ConfigureAwait(false);
+                draft.CategoryId, draft.ChecksToken, draft.UserId).ConfigureAwait(false);
         }
 
         // Commit happens only after the inspection, its checks and any associations are written;

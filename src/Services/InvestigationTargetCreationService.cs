@@ -237,8 +237,7 @@ public class InvestigationTargetCreationService : ITargetRecordCreationService
 
             await repo.InsertInvestigationChecksAsync(checks, conn, transaction);
 
-            // Associations are written inside the same transaction; checks JSON that is not an
-            // object throws here, so the whole creation rolls back.
+            // Associations are written inside the same transaction.
             await ModuleAssociationHelper.SyncAssociationsAsync(
                 conn,
                 transaction,
@@ -246,7 +245,7 @@ public class InvestigationTargetCreationService : ITargetRecordCreationService
                 _investigationModuleId,
                 investigationId,
                 categoryId,
-                JObject.Parse(checksJson),
+                checksNode,
                 createdByUserId).ConfigureAwait(false);
 
             // Everything after this point runs on a committed record, so later failures are only

@@ -209,8 +209,7 @@ public class LastMinuteRiskAssessmentTargetCreationService : ITargetRecordCreati
             };
             await repo.InsertLastMinuteRiskAssessmentChecksAsync(checksDbo, transaction).ConfigureAwait(false);
 
-            // Runs inside the transaction; checks that are not a JSON object throw and roll back
-            // the whole creation.
+            // Runs inside the transaction.
             await ModuleAssociationHelper.SyncAssociationsAsync(
                 conn,
                 transaction,
@@ -218,7 +217,7 @@ public class LastMinuteRiskAssessmentTargetCreationService : ITargetRecordCreati
                 _lastMinuteRiskAssessmentModuleId,
                 newId,
                 categoryId,
-                JObject.Parse(checksJson),
+                lmraChecksNode,
                 createdByUserId).ConfigureAwait(false);
 
             // After commit, failures are only logged and the committed id is still returned.

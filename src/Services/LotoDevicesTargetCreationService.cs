@@ -257,7 +257,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                         // ── Diagram Associations (LOTO Devices Diagram) ──
                         await ModuleAssociationHelper.SyncAssociationsAsync(
                             conn, transaction, orgId, _lotoDevicesModuleId, lotoDevicesId, categoryId, 
-                            checksToken != null ? JObject.Parse(checksJson) : null, createdByUserId,
+                            checksToken, createdByUserId,
                             isUpdate: false
                         ).ConfigureAwait(false);
 

@@ -256,7 +256,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                         // ── Diagram Associations (LOTO Execution Diagram) ──
                         await ModuleAssociationHelper.SyncAssociationsAsync(
                             conn, transaction, orgId, _lotoExecutionModuleId, lotoExecutionId, categoryId, 
-                            checksToken != null ? JObject.Parse(checksJson) : null, createdByUserId,
+                            checksToken, createdByUserId,
                             isUpdate: false
                         ).ConfigureAwait(false);
 

@@ -207,7 +207,7 @@ public class PreStartupSafetyReviewTargetCreationService : ITargetRecordCreation
 
             await ModuleAssociationHelper.SyncAssociationsAsync(
                     conn, transaction,
-                    orgId, _pssrModuleId, pssrId, categoryId, JObject.Parse(checksJson), createdByUserId, false)
+                    orgId, _pssrModuleId, pssrId, categoryId, parsedChecksJson, createdByUserId, false)
                 .ConfigureAwait(false);
 
             transaction.Commit();

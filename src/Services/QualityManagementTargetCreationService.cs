@@ -206,7 +206,7 @@ public class QualityManagementTargetCreationService : ITargetRecordCreationServi
 
             await ModuleAssociationHelper.SyncAssociationsAsync(
                     conn, transaction,
-                    orgId, _qualityManagementModuleId, qmId, categoryId, JObject.Parse(checksJson), createdByUserId, false)
+                    orgId, _qualityManagementModuleId, qmId, categoryId, parsedChecksJson, createdByUserId, false)
                 .ConfigureAwait(false);
 
             transaction.Commit();

@@ -135,11 +135,9 @@ public class TriggerEvaluationService : ITriggerEvaluationService
         // carry no new state.
         var toOk = toList.Count == 0 || toList.Contains(newStateTypeId ?? 0);
 
-        // With no previous state, a rule with a non-empty From list still matches whenever it
-        // names a To list, so a first-time status can fire a rule that was meant to start from
-        // specific states.
+        // With no previous state, only a rule with an empty From list can match.
         if (previousStateTypeId == null)
-            return toOk && (fromList.Count == 0 || toList.Count > 0);
+            return toOk && fromList.Count == 0;
 
         return toOk && (fromList.Count == 0 || fromList.Contains(previousStateTypeId.Value));
     }
@@ -235,7 +233,7 @@ public class TriggerEvaluationService : ITriggerEvaluationService
                     // to Id; a section with neither is skipped. Without a section id, the first
                     // matching check in any section wins.
                     if (sectionId.HasValue &&
-                        (section["SectionId"]?.Value<int>() ?? section["Id"]?.Value<int>()) != sectionId.Value)
+                        (section["SectionId"]?.Value<int?>() ?? section["Id"]?.Value<int?>()) != sectionId.Value)
                         continue;
 
                     var sectionChecks = section["Checks"] as JArray;

@@ -269,8 +269,8 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                         await wpRepoInTx.InsertWorkPermitV2ChecksAsync(checksDbo, transaction).ConfigureAwait(false);
 
                         // Associations run on the same connection and transaction, so they commit
-                        // or roll back with the permit rows. They get a parsed checks object only
-                        // when the JSON parsed above; otherwise they get null.
+                        // or roll back with the permit rows. They get the checks parsed above, or
+                        // null when the JSON did not parse.
                         await ModuleAssociationHelper.SyncAssociationsAsync(
                             conn,
                             transaction,
@@ -278,7 +278,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                             _workPermitV2ModuleId,
                             workPermitId,
                             categoryId,
-                            checksToken != null ? JObject.Parse(checksJson) : null,
+                            checksToken,
                             createdByUserId)
                             .ConfigureAwait(false);
 

@@ -1,12 +1,13 @@
 using TELMEVO.ModuleTriggerEngine.Contracts;
 using TELMEVO.ModuleTriggerEngine.Entities.Models;
+using TELMEVO.ModuleTriggerEngine.Helpers;
 using TELMEVO.ModuleTriggerEngine.Policies;
 using TELMEVO.ModuleTriggerEngine.Services;
 using Xunit;
 
 namespace TELMEVO.ModuleTriggerEngine.Tests;
 
-/// <summary>The rules a config's transition and condition JSON are read by, and the retry delays.</summary>
+/// <summary>The rules a config's transition and condition JSON are read by, the target check mapping, and the retry delays.</summary>
 public class RuleTests
 {
     private const string Checks = """
@@ -27,9 +28,11 @@ public class RuleTests
     public void Transition_matches_when_any_rule_names_both_states(string transitions, bool expected)
         => Assert.Equal(expected, Evaluate(transitions, null));
 
-    [Fact]
-    public void Transition_with_a_to_list_matches_an_event_without_previous_state()
-        => Assert.True(Evaluate("""[{"from":[3],"to":[2]}]""", null, previous: null));
+    [Theory]
+    [InlineData("""[{"from":[3],"to":[2]}]""", false)]
+    [InlineData("""[{"from":[],"to":[2]}]""", true)]
+    public void Without_a_previous_state_only_a_rule_with_no_from_list_matches(string transitions, bool expected)
+        => Assert.Equal(expected, Evaluate(transitions, null, previous: null));
 
     [Theory]
     [InlineData("""[{"sectionId":2,"checkId":"severity","operator":"equals","value":"high"}]""", true)]
@@ -42,6 +45,11 @@ public class RuleTests
     [InlineData("""[{"checkId":"area","operator":"like","value":"North"}]""", false)]
     public void Condition_rules_fold_left_to_right_over_the_source_checks(string conditions, bool expected)
         => Assert.Equal(expected, Evaluate(null, conditions));
+
+    [Fact]
+    public void A_null_section_id_falls_back_to_the_id_when_mapping_target_checks()
+        => Assert.Contains("\"Value\":\"North\"", new CheckMappingHelper(Serilog.Log.Logger).ResolveTargetChecksJson(
+            """{"Sections":[{"SectionId":null,"Id":2,"Checks":[{"Id":"area"}]}]}""", new() { ["check:2:area"] = "North" }));
 
     [Fact]
     public void Retry_delay_doubles_per_attempt_up_to_the_cap()
