@@ -396,7 +396,7 @@ public class ActionTrackersTargetCreationService : ITargetRecordCreationService
         ActionTrackersRepo repo, MySqlConnection conn, MySqlTransaction transaction,
         TrackerDraft draft, int trackerId, Dictionary<string, string> resolvedFields)
     {
-        var assigneeIds = TargetCreationSteps.ReadAssignedUserIds(resolvedFields)
+        var assignees = TargetCreationSteps.ReadAssignedUserIds(resolvedFields)
             .Union(draft.CheckAssigneeIds)
             .Select(assigneeId => new ActionTrackersAssigneesDbo
             {
@@ -409,7 +409,7 @@ public class ActionTrackersTargetCreationService : ITargetRecordCreationService
                 ModifiedBy = draft.UserId,
                 Status = RecordStatus.Incomplete
             }).ToList();
-        await repo.InsertActionTrackerAssigneesAsync(assigneeIds, conn, transaction)
+        await repo.InsertActionTrackerAssigneesAsync(assignees, conn, transaction)
             .ConfigureAwait(false);
     }
 

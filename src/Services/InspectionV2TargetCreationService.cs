@@ -344,8 +344,8 @@ public class InspectionV2TargetCreationService : ITargetRecordCreationService
         {
             // Notifications are sent only when the initial state defines at least one, which also
             // makes the null-forgiving use in the batch builder hold.
-            var hasInitTransition = draft.InitialState.Notifications is { Count: > 0 };
-            if (!hasInitTransition) return;
+            var hasInitialNotifications = draft.InitialState.Notifications is { Count: > 0 };
+            if (!hasInitialNotifications) return;
 
             await _notificationSender.SendAsync(draft.OrgId,
                 common => BuildNotificationBatch(draft, inspectionId, common)).ConfigureAwait(false);

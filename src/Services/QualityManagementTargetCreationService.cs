@@ -109,7 +109,7 @@ public class QualityManagementTargetCreationService : ITargetRecordCreationServi
                 .ConfigureAwait(false);
 
             var utcNow = DateTime.UtcNow;
-            var course = new QualityManagementV2Dbo
+            var qualityManagement = new QualityManagementV2Dbo
             {
                 OrganisationId = orgId,
                 SiteId = siteId!.Value,
@@ -125,7 +125,7 @@ public class QualityManagementTargetCreationService : ITargetRecordCreationServi
             };
 
             // Mapping runs after the defaults, so a resolved field can overwrite any of them.
-            _dboMappingHelper.MapResolvedFieldsToDbo(course, resolvedFields);
+            _dboMappingHelper.MapResolvedFieldsToDbo(qualityManagement, resolvedFields);
 
             var auditUser = await usersRepo.GetUserDetailsAsync(createdByUserId, orgId).ConfigureAwait(false);
             // The first role in the list represents the user in the history; with no roles it is
@@ -151,7 +151,7 @@ public class QualityManagementTargetCreationService : ITargetRecordCreationServi
             // The record, its checks and its associations share this transaction, so they are
             // committed together or not at all.
             var qmRepo = new QualityManagementV2Repo(conn);
-            int qmId = await qmRepo.InsertQualityManagementV2Async(course, transaction).ConfigureAwait(false);
+            int qmId = await qmRepo.InsertQualityManagementV2Async(qualityManagement, transaction).ConfigureAwait(false);
 
             if (qmId <= 0)
             {

@@ -256,7 +256,7 @@ public class SafetyAlertsTargetCreationService : ITargetRecordCreationService
 
             // An empty JObject stands in when the checks could not be parsed, so the sync call
             // always receives a token.
-            var syncAssociations = checksToken ?? new JObject();
+            var associationChecks = checksToken ?? new JObject();
             var synced = await ModuleAssociationHelper.SyncAssociationsAsync(
                 conn,
                 transaction,
@@ -264,7 +264,7 @@ public class SafetyAlertsTargetCreationService : ITargetRecordCreationService
                 _safetyAlertsModuleId,
                 alertId,
                 categoryId,
-                syncAssociations,
+                associationChecks,
                 createdByUserId).ConfigureAwait(false);
 
             // A failed association sync rolls back the alert, its checks row and anything else

@@ -124,18 +124,18 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                 }
                 else if (!string.IsNullOrWhiteSpace(visitorName))
                 {
-                    var parts = visitorName.Trim();
-                    var firstSpace = parts.IndexOf(' ');
+                    var trimmedName = visitorName.Trim();
+                    var firstSpace = trimmedName.IndexOf(' ');
                     // The value was trimmed just above, so a space can't sit at index 0; -1 means
                     // a single word, which becomes the first name with an empty last name.
                     if (firstSpace > 0)
                     {
-                        fName = parts.Substring(0, firstSpace).Trim();
-                        lName = parts.Substring(firstSpace + 1).Trim();
+                        fName = trimmedName.Substring(0, firstSpace).Trim();
+                        lName = trimmedName.Substring(firstSpace + 1).Trim();
                     }
                     else
                     {
-                        fName = parts;
+                        fName = trimmedName;
                     }
                 }
 
