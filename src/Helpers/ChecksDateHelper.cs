@@ -88,17 +88,16 @@ public static class ChecksDateHelper
     {
         switch (tokenValue)
         {
-            case DateTimeOffset offsetId:
-                return offsetId.UtcDateTime;
+            case DateTimeOffset offsetValue:
+                return offsetValue.UtcDateTime;
 
-            case DateTime dbtValue:
-                var normalized = dbtValue.Kind switch
+            case DateTime dateTimeValue:
+                return dateTimeValue.Kind switch
                 {
-                    DateTimeKind.Utc     => dbtValue,
-                    DateTimeKind.Local   => dbtValue.ToUniversalTime(),
-                    _                    => LocalToUtc(dbtValue, timeZoneId)
+                    DateTimeKind.Utc     => dateTimeValue,
+                    DateTimeKind.Local   => dateTimeValue.ToUniversalTime(),
+                    _                    => LocalToUtc(dateTimeValue, timeZoneId)
                 };
-                return normalized;
 
             default:
                 return null;

@@ -123,10 +123,8 @@ namespace TELMEVO.ModuleTriggerEngine.Helpers
             }
             // Returns null when no wildcard exists for the category or generically; LinkAsync then
             // writes nothing and returns false.
-            OrgModuleAssociationConfigDbo wildcardWithNullCategory = wildcardWithCategory
+            return wildcardWithCategory
                 ?? wildcards.Where(c => c.CategoryId == null).OrderBy(c => c.Id).FirstOrDefault();
-
-            return wildcardWithNullCategory;
         }
 
         private static async Task<List<OrgModuleAssociationConfigDbo>> GetActiveConfigsAsync(

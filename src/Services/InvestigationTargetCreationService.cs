@@ -162,7 +162,7 @@ public class InvestigationTargetCreationService : ITargetRecordCreationService
 
             // Only the first role the user holds is recorded in the audit entry; with no roles it
             // stays null.
-            var auditRoleId = userRoles.Count > 0 ? (int?)userRoles.First() : (int?)null;
+            var auditRoleId = userRoles.Count > 0 ? userRoles.First() : (int?)null;
 
             var auditTransitionHistory = new AuditLogTransitionHistoryDbo
             {

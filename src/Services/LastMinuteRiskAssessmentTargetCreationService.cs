@@ -140,7 +140,7 @@ public class LastMinuteRiskAssessmentTargetCreationService : ITargetRecordCreati
                         .ConfigureAwait(false);
 
             // Only the first role is audited; null when the user has none.
-            var auditRoleId = userRoles.Count > 0 ? (int?)userRoles.First() : (int?)null;
+            var auditRoleId = userRoles.Count > 0 ? userRoles.First() : (int?)null;
 
             var auditTransitionHistory = new AuditLogTransitionHistoryDbo
             {

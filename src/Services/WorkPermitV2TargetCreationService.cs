@@ -170,7 +170,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                 var userDetails = await usersRepo.GetUserDetailsAsync(createdByUserId, orgId).ConfigureAwait(false);
                 // Only the first role id is recorded on the transition. When the user has no
                 // roles, it is null.
-                int? createdUserAcmRoleId = userRoles.Count > 0 ? (int?)userRoles.First() : null;
+                int? createdUserAcmRoleId = userRoles.Count > 0 ? userRoles.First() : null;
 
                 // WorkflowStateId is left null. The initial state is described by name and type id
                 // only.
@@ -295,7 +295,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                             // failure is logged and the audit still records the current state,
                             // with null checks.
                             try { jCheckData = JToken.Parse(checksJson); } catch (Exception ex) { _logger.Warning(ex, "Failed to parse checksJson for audit log (WorkPermitV2 {WorkPermitId}).", workPermitId); }
-                            var jCheckDataStr = new { checks = jCheckData, currentState = initialState.StateName };
+                            var workPermitMetadata = new { checks = jCheckData, currentState = initialState.StateName };
 
                             var auditLogRecord = new AuditLogRecordsDbo
                             {
@@ -303,7 +303,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
                                 EntityId = workPermitId,
                                 OrganisationId = orgId,
                                 OldValue = null,
-                                NewValue = jCheckDataStr,
+                                NewValue = workPermitMetadata,
                                 CreatedBy = createdByUserId,
                                 CreatedByName = userDetails?.DisplayName,
                                 CreatedOn = DateTime.UtcNow,
