@@ -553,7 +553,7 @@ public class ValidationHelper(ILogger logger) : IValidationHelper
                     parts.Add(shortCodes.CategoryShortCode ?? string.Empty);
                     break;
                 case "CurrentYear":
-                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
+                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(YearSuffixStart));
                     break;
                 // The fixed module code is the literal "FIR". Unrecognised attributes are ignored
                 // because there is no default case.
@@ -708,7 +708,7 @@ public class ValidationHelper(ILogger logger) : IValidationHelper
                     uidParts.Add(shortCodes.BreakdownMaintenanceTypeShortCode);
                     break;
                 case "CurrentYear":
-                    uidParts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
+                    uidParts.Add(DateTime.UtcNow.Year.ToString().Substring(YearSuffixStart));
                     break;
                 case "BDM_SSC":
                     uidParts.Add("BDM");
@@ -853,7 +853,7 @@ public class ValidationHelper(ILogger logger) : IValidationHelper
                     uidParts.Add(shortCodes.CategoryShortCode);
                     break;
                 case "CurrentYear":
-                    uidParts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
+                    uidParts.Add(DateTime.UtcNow.Year.ToString().Substring(YearSuffixStart));
                     break;
                 case "QUALITY_MANAGEMENT_V2_SSC":
                     uidParts.Add("QM");
@@ -999,7 +999,7 @@ public class ValidationHelper(ILogger logger) : IValidationHelper
                     parts.Add("P");
                     break;
                 case "CurrentYear":
-                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
+                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(YearSuffixStart));
                     break;
                 default:
                     throw new InvalidOperationException($"Unknown UID attribute: {attr}");
@@ -1167,7 +1167,7 @@ public class ValidationHelper(ILogger logger) : IValidationHelper
                     parts.Add(shortCodes.LotoDevicesTypeShortCode);
                     break;
                 case "CurrentYear":
-                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
+                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(YearSuffixStart));
                     break;
                 case "LotoDevices_SSC":
                     // The fixed module code is the full word, not an abbreviation.
@@ -1338,7 +1338,7 @@ public class ValidationHelper(ILogger logger) : IValidationHelper
                     parts.Add(shortCodes.LotoExecutionTypeShortCode);
                     break;
                 case "CurrentYear":
-                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
+                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(YearSuffixStart));
                     break;
                 case "LotoExecution_SSC":
                     // The fixed module code is the full word "LotoExecution".
@@ -1667,7 +1667,7 @@ public class ValidationHelper(ILogger logger) : IValidationHelper
                     parts.Add(shortCodes.LastMinuteRiskAssessmentTypeShortCode);
                     break;
                 case "CurrentYear":
-                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
+                    parts.Add(DateTime.UtcNow.Year.ToString().Substring(YearSuffixStart));
                     break;
                 case "LMRA_SSC":
                     parts.Add("LMRA");
@@ -1721,7 +1721,7 @@ public class ValidationHelper(ILogger logger) : IValidationHelper
                             uidParts.Add(shortCodes.LastMinuteRiskAssessmentTypeShortCode);
                             break;
                         case "CurrentYear":
-                            uidParts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
+                            uidParts.Add(DateTime.UtcNow.Year.ToString().Substring(YearSuffixStart));
                             break;
                         case "LMRA_SSC":
                             uidParts.Add("LMRA");

@@ -78,7 +78,7 @@ namespace TELMEVO.ModuleTriggerEngine.Services
             // returned as null.
             try
             {
-                // 0) IS-S3 dedupe guard - check if FIR already exists for this source record
+                // 0) Dedupe guard - check if FIR already exists for this source record
                 if (resolvedFields.TryGetValue("source_record_id", out var srcRecordStr) &&
                     resolvedFields.TryGetValue("source_module_id", out var srcModuleStr) &&
                     int.TryParse(srcRecordStr, out var srcRecordId) &&
